@@ -49,6 +49,13 @@ namespace DocHelper
                 Process p = new Process();
                 p.StartInfo.FileName = _localFilePath;
                 p.StartInfo.UseShellExecute = true;
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    // Mono 不会回退到 xdg-open，改由 xdg-open 打开文档
+                    p.StartInfo.FileName = "xdg-open";
+                    p.StartInfo.UseShellExecute = false;
+                    p.StartInfo.Arguments = $"\"{_localFilePath}\"";
+                }
                 p.Start();
 
                 // 开启自动同步监控
