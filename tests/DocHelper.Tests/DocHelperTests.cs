@@ -62,8 +62,6 @@ public class DocHelperTests : IDisposable
         Assert.True(WaitFor(() => Read(output).Contains("xdg-open: " + local)));
         Assert.Equal("原始内容", File.ReadAllText(local));
 
-        // 保存晚于下载至少一秒，如同用户在编辑器中保存
-        Assert.True(WaitFor(() => DateTime.Now - File.GetLastWriteTime(local) > TimeSpan.FromSeconds(1)));
         File.WriteAllText(local, "新内容");
         Assert.True(WaitFor(() => File.ReadAllText(stored) == "新内容"));
         File.WriteAllText(local, "");
