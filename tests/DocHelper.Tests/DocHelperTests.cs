@@ -52,12 +52,14 @@ public class DocHelperTests : IDisposable
     [Fact]
     public void EditsAndSyncsEverySaveUntilOk()
     {
-        string stored = Path.Combine(Documents, "1", "报告.docx");
+        // 文件名中编码的分隔符不让文档离开 TraeDocCloudKeeper
+        string stored = Path.Combine(Documents, "1", "周报%2F报告.docx");
         Directory.CreateDirectory(Path.GetDirectoryName(stored)!);
         File.WriteAllText(stored, "原始内容");
         var output = new StringBuilder();
-        var app = RunDocHelper(output, $"traedoc://edit?id=1&token=secret&host=http%3A%2F%2F127.0.0.1%3A{_port}%2F");
-        Assert.True(WaitFor(() => Dialog("文档云管家 - 本地同步助手") != null));
+        string link = $"traedoc://edit?id=1&token=secret&host=http%3A%2F%2F127.0.0.1%3A{_port}%2F";
+        var app = RunDocHelper(output, link);
+        Assert.True(WaitFor(() => Windows("文档云管家 - 本地同步助手").Any()));
         string local = Path.Combine(TempDir, "TraeDocCloudKeeper", "报告.docx");
         Assert.True(WaitFor(() => Read(output).Contains("xdg-open: " + local)));
         Assert.Equal("原始内容", File.ReadAllText(local));
@@ -67,8 +69,27 @@ public class DocHelperTests : IDisposable
         File.WriteAllText(local, "");
         Assert.False(WaitFor(() => Read(_serverLog).Split("agent_upload").Length > 2, 5));
 
+        // 上传失败时告知用户，下次检查时重传
+        File.Delete(stored);
+        File.WriteAllText(local, "离线内容");
+        Answer(null, "文档云管家 - 错误");
+        File.WriteAllText(stored, "");
+        Assert.True(WaitFor(() => File.ReadAllText(stored) == "离线内容"));
+
+        // 保存后立即按确定，这次保存也会上传
+        File.WriteAllText(local, "最后内容");
         Answer(app, "文档云管家 - 本地同步助手");
+        Assert.Equal("最后内容", File.ReadAllText(stored));
         Assert.False(File.Exists(local));
+
+        // 最后一次保存未能上传时保留本地副本
+        app = RunDocHelper(new(), link);
+        Assert.True(WaitFor(() => Windows("文档云管家 - 本地同步助手").Any()));
+        File.Delete(stored);
+        File.WriteAllText(local, "未同步内容");
+        Answer(null, "文档云管家 - 本地同步助手");
+        while (!app.WaitForExit(3000)) Answer(null, "文档云管家 - 错误");
+        Assert.Equal("未同步内容", File.ReadAllText(local));
     }
 
     [Fact]
@@ -80,7 +101,7 @@ public class DocHelperTests : IDisposable
         Directory.CreateDirectory(Path.Combine(Documents, "1"));
         File.WriteAllText(Path.Combine(Documents, "1", "a.docx"), "内容");
         Answer(RunDocHelper(new(), $"traedoc://edit?id=1&token=wrong&host=http%3A%2F%2F127.0.0.1%3A{_port}"), "文档云管家 - 错误");
-        Assert.Contains("download?id=1 401", Read(_serverLog));
+        Assert.True(WaitFor(() => Read(_serverLog).Contains("download?id=1 401")));
         string localDir = Path.Combine(TempDir, "TraeDocCloudKeeper");
         Assert.True(!Directory.Exists(localDir) || Directory.GetFiles(localDir).Length == 0);
     }
@@ -101,19 +122,20 @@ public class DocHelperTests : IDisposable
         return process;
     }
 
-    // 等到标题为 title 的对话框出现，按下它的 OK，再等程序结束
-    static void Answer(Process app, string title)
+    // 等到标题为 title 的对话框出现，点它的 OK，再等程序（若给出）结束；
+    // Mono 紧接着对话框建它的 OK 按钮，按钮的窗口号在对话框之后最近
+    static void Answer(Process? app, string title)
     {
-        Assert.True(WaitFor(() => Dialog(title) != null), "no dialog " + title);
         string? ok = null;
-        Assert.True(WaitFor(() => (ok = Dialog("OK")) != null));
-        Xdotool("key", "--window", ok!, "Return");
-        Assert.True(app.WaitForExit(30000));
+        Assert.True(WaitFor(() => Windows(title).FirstOrDefault() is string dialog &&
+            (ok = Windows("OK").Where(id => long.Parse(id) > long.Parse(dialog)).MinBy(long.Parse)) != null), "no dialog " + title);
+        Xdotool("mousemove", "--window", ok!, "5", "5", "click", "1");
+        Assert.True(app?.WaitForExit(30000) ?? true);
     }
 
-    static string? Dialog(string title) =>
-        Xdotool("search", "--name", ".").Split('\n', StringSplitOptions.RemoveEmptyEntries)
-            .FirstOrDefault(id => Xdotool("getwindowname", id).TrimEnd('\n') == title);
+    static IEnumerable<string> Windows(string title) =>
+        Xdotool("search", "--onlyvisible", "--name", ".").Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Where(id => Xdotool("getwindowname", id).TrimEnd('\n') == title);
 
     static string Xdotool(params string[] args)
     {

@@ -71,9 +71,8 @@ namespace DocHelper
                         if (currentWriteTime > _lastWriteTime)
                         {
                             // 可能会被多次保存，稍等一下写入完毕
-                            _lastWriteTime = currentWriteTime;
                             await Task.Delay(1000); 
-                            await UploadFileAsync();
+                            if (await UploadFileAsync()) _lastWriteTime = currentWriteTime;
                         }
                     }
                 });
@@ -81,6 +80,9 @@ namespace DocHelper
                 MessageBox.Show("文档已在本地原生应用中打开！\n\n• 请在 WPS/Office 中正常修改。\n• 每次按下【保存 (Ctrl+S)】，助手都会自动将最新内容同步到服务器（可生成历史版本）。\n\n【注意】编辑彻底结束后，请关闭编辑器，并点击本窗口的【确定】按钮结束同步。", "文档云管家 - 本地同步助手", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 
                 isMonitoring = false;
+                monitorTask.Wait();
+                // 同步最后一次保存（在线程池上，以免与窗体的同步上下文互锁）；未能上传时保留本地副本
+                if (File.GetLastWriteTime(_localFilePath) > _lastWriteTime && !Task.Run(() => UploadFileAsync()).GetAwaiter().GetResult()) _localFilePath = null;
             }
             catch (Exception ex)
             {
@@ -130,7 +132,7 @@ namespace DocHelper
             string tempDir = Path.Combine(Path.GetTempPath(), "TraeDocCloudKeeper");
             if (!Directory.Exists(tempDir)) Directory.CreateDirectory(tempDir);
 
-            _localFilePath = Path.Combine(tempDir, fileName);
+            _localFilePath = Path.Combine(tempDir, Path.GetFileName(fileName));
 
             using (var fs = new FileStream(_localFilePath, FileMode.Create, FileAccess.Write, FileShare.None))
             {
@@ -140,14 +142,14 @@ namespace DocHelper
             _lastWriteTime = File.GetLastWriteTime(_localFilePath);
         }
 
-        private static async Task UploadFileAsync()
+        private static async Task<bool> UploadFileAsync()
         {
             try
             {
                 byte[] fileBytes;
                 using (var fs = new FileStream(_localFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    if (fs.Length == 0) return; // 避免空文件上传覆盖
+                    if (fs.Length == 0) return true; // 避免空文件上传覆盖
                     fileBytes = new byte[fs.Length];
                     await fs.ReadAsync(fileBytes, 0, fileBytes.Length);
                 }
@@ -159,14 +161,15 @@ namespace DocHelper
                 _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _token);
 
                 var response = await _httpClient.PostAsync(uploadUrl, content);
-                if (response.IsSuccessStatusCode)
-                {
-                    Console.WriteLine("Upload successful.");
-                }
+                response.EnsureSuccessStatusCode();
+                Console.WriteLine("Upload successful.");
+                return true;
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Upload failed: " + ex.Message);
+                MessageBox.Show($"同步失败，修改仍保存在本地：\n{_localFilePath}\n\n{ex.Message}", "文档云管家 - 错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
         }
 
